@@ -1,6 +1,7 @@
 // Stand-in for the maker's Elladex.Nats client, which can't be had: the members this project calls, handed
 // on to NATS.Net against a real nats-server. Body: JSON of BaseMessage<T>; header `type` names T;
 // `Content-Encoding: gzip` marks a compressed body.
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -22,6 +23,7 @@ public sealed class NssClient(NatsOptions options, IServiceProvider services) : 
 
     private readonly NatsConnection _connection = new(new NatsOpts { Url = options.Url });
     private readonly CancellationTokenSource _stop = new();
+    private readonly ConcurrentDictionary<string, INatsKVStore> _stores = new();
 
     private readonly ILogger _logger = services.GetService<ILoggerFactory>()?.CreateLogger<NssClient>() ??
                                        NullLogger<NssClient>.Instance;
@@ -142,8 +144,12 @@ public sealed class NssClient(NatsOptions options, IServiceProvider services) : 
         return (headers, packed.ToArray());
     }
 
+    // The bucket is created on its first use only; later calls reuse its store.
     private async Task<INatsKVStore> StoreAsync(string bucket, CancellationToken ct) =>
-        await _connection.CreateKeyValueStoreContext().CreateOrUpdateStoreAsync(new NatsKVConfig(bucket), ct);
+        _stores.TryGetValue(bucket, out var store)
+            ? store
+            : _stores[bucket] = await _connection.CreateKeyValueStoreContext()
+                .CreateOrUpdateStoreAsync(new NatsKVConfig(bucket), ct);
 
     private static async ValueTask<TEntry> GetValueAsync<TEntry>(INatsKVStore store, string key,
         CancellationToken ct) =>
